@@ -9,7 +9,7 @@ namespace RabeaInstaller;
 internal static class Program
 {
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromMinutes(10) };
-    private const string FeedBase = "https://rabea.example";
+    private static readonly string FeedBase = Environment.GetEnvironmentVariable("RABEA_FEED") ?? "https://rabea.example";
     private const string DefaultChannel = "staging";
     private const string ExeName = "StrahlenklinikClient.exe";
 
